@@ -2117,6 +2117,26 @@ namespace Support.TeMotion.Communication
             return false;
         }
 
+        public void AddEventProducer<T>(byte eventId, T condition, EventPriority prio) where T : struct, Enum
+        {
+            var scc = SendCmdFC($"SCC {condition},0,{prio},{eventId}", EventFunctionID(typeof(T)));
+            if (scc.ErrorCode != 0)
+                throw new TeMotionException($"SCC {condition} was refused", scc.ErrorCode);
+            // The board answers the event table slot it filled, e.g. "SCC3".
+            EventProducer.Add(new ProducerEvent<T>(eventId, condition, 0, prio, int.Parse(scc.Message.Substring(3))));
+        }
+
+        /// <summary>
+        /// Events and actions go to the function that owns their type; motion types go to the axis.
+        /// </summary>
+        private short EventFunctionID(Type eventType)
+        {
+            if (eventType == typeof(IOEvent) || eventType == typeof(IOAction)) return 0x04;
+            if (eventType == typeof(CLLDEvent) || eventType == typeof(CLLDAction)) return 0x06;
+            if (eventType == typeof(PressureSenseEvent) || eventType == typeof(PressureSenseAction)) return 0x08;
+            return _axis.FunctionID;
+        }
+
 
         #endregion
 
@@ -2130,6 +2150,17 @@ namespace Support.TeMotion.Communication
         #endregion
 
         #region Consumer
+        public void AddEventConsumer<T>(byte eventId, T action, EventPriority prio, ushort param1 = 0, ushort param2 = 0) where T : struct, Enum
+        {
+            // Built first, so a refused priority throws before anything is sent.
+            var consumer = new ConsumerEvent<T>(eventId, action, param1, param2, prio, 0);
+            var sea = SendCmdFC($"SEA {prio},{eventId},{action},{param1},{param2}", EventFunctionID(typeof(T)));
+            if (sea.ErrorCode != 0)
+                throw new TeMotionException($"SEA {action} was refused", sea.ErrorCode);
+            // The board answers the action table slot it filled, e.g. "SEA3".
+            EventConsumerDict[int.Parse(sea.Message.Substring(3))] = consumer;
+        }
+
         //defines all possible event actions for motion, IO and touch
         public enum MotionAction
         {

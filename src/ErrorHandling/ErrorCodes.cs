@@ -54,7 +54,7 @@ namespace Support.TeMotion.ErrorHandling {
 
             using (var stream = assembly.GetManifestResourceStream("Support.TeMotion.ErrorHandling.ErrorCodes.csv"))
             using (var reader = new StreamReader(stream))
-                Regex.Matches(reader.ReadToEnd(), pattern, RegexOptions.Multiline | RegexOptions.IgnorePatternWhitespace)
+                Regex.Matches(reader.ReadToEnd(), pattern, RegexOptions.Multiline)
                 .OfType<Match>()
                 .Select(mt => new Error(int.Parse(mt.Groups["Code"].Value), mt.Groups["Name"].Value, mt.Groups["Text"].Value))
                 .ToList()

@@ -4,10 +4,6 @@ using Support.ConfigurationManagement;
 using System.Linq;
 using System.Collections.Generic;
 using Support.Icp;
-using Support.Icp.TeSystem;
-using Support.Icp.TeMotion;
-using Garlario.CID.Base.Communication.Shared;
-using Garlario.CID.Base.Communication.IcpProtocol;
 using Support.TeMotion.Logging;
 
 
