@@ -1,0 +1,55 @@
+using System.Linq;
+using Support.ConfigurationManagement;
+using Support.TeMotion.Logging;
+using Xunit;
+
+namespace Support.TeMotion.Tests
+{
+    /// <summary>
+    /// Job 8: loggers, test points, error counters and firmware version.
+    /// </summary>
+    public class LoggerTests
+    {
+        [Fact]
+        public void Job8_LoggersReadBackTheLastMove()
+        {
+            // A DC axis on side A: its position is not inverted on a forward move.
+            var (axis, com, _) = Bench.NewAxis(TestConfig.Axis(motorType.DC));
+            com.Initalize();
+            axis.ConfigurePointLogger(LogModuleId.First, HwTestPoints.ePos)
+                .ConfigureStatLogger(LogModuleId.First, HwTestPoints.ePos);
+            com.SetupLoggerModus(TeControl.LoggerMods.SINGLE).InitializeConfiguredStatLoggers();
+            var step = new StepData(axis) { Distance = 10 };
+
+            com.MoveRelativeDistance(10);
+
+            var points = com.ReadPointLoggerModule(axis.PointLoggerOne, step);
+            Assert.Equal(300, points.Data.Length);
+            Assert.Equal(0, points.Data.First());
+            Assert.Equal(1000, points.Data.Last());
+            Assert.True(points.Data.Zip(points.Data.Skip(1), (a, b) => a <= b).All(x => x));
+            var stats = com.ReadStatLoggerData(step);
+            // A ramp of 300 samples from 0 to 1000: RMS 1000 * sqrt(599 / 1794), deviation 1000 / 299 * sqrt((300² - 1) / 12).
+            Assert.Equal(577.83, double.Parse(stats.SlotOne.Rms), 2);
+            Assert.Equal(289.64, double.Parse(stats.SlotOne.Drms), 2);
+            Assert.Equal("300", stats.SlotOne.ThresholdCount);
+            Assert.Equal("unspecified", stats.SlotTwo.Name);
+            Assert.Equal("35", stats.BoardTemp);
+            Assert.Equal(1000, com.ReadTestpoint(axis.TestPointBuilder.From(HwTestPoints.ePos)));
+            Assert.EndsWith("2.0.3 Application", com.ReadFWVersion());
+        }
+
+        [Fact]
+        public void Job8_ErrorCountersListOnlyWhatIsSet()
+        {
+            var (_, com, board) = Bench.NewAxis();
+            com.Initalize();
+
+            Assert.Equal("-", com.ReadAllErrorModules());
+            board.ErrorCounters[6] = 3;
+            Assert.Equal("eCANTransmitError:3", com.ReadAllErrorModules());
+            com.ResetErrorCounterModule();
+            Assert.Equal("-", com.ReadAllErrorModules());
+        }
+    }
+}
