@@ -51,6 +51,20 @@ namespace Support.TeMotion.Tests
         }
 
         [Fact]
+        public void Job4_MonitorIndexOptionGoesOnlyToTypeTwoBoardsFrom203()
+        {
+            var typeTwo = Bench.NewAxis();
+            var typeOne = Bench.NewAxis();
+            typeOne.Board.LongVersionSupported = false;
+
+            typeTwo.Com.Initalize();
+            typeOne.Com.Initalize();
+
+            Assert.Equal(3, typeTwo.Board.Commands(1).Single(x => x.StartsWith("CMT")).Split(',').Length);
+            Assert.Equal(2, typeOne.Board.Commands(1).Single(x => x.StartsWith("CMT")).Split(',').Length);
+        }
+
+        [Fact]
         public void Job5_ResetHoldsOnlyAfterRotorInitAndHardResetPassesThroughTheBootloader()
         {
             var (_, com, board) = Bench.NewAxis();

@@ -40,6 +40,43 @@ namespace Support.TeMotion.Tests
         }
 
         [Fact]
+        public void Job8_InvertedStatDataKeepsMaxAndMinInTheirColumns()
+        {
+            // A BLDC axis: its position is inverted, so a move from 200 to 1200 logs -1200 to -200.
+            var (axis, com, _) = Bench.NewAxis();
+            com.Initalize();
+            axis.ConfigureStatLogger(LogModuleId.First, HwTestPoints.ePos);
+            com.InitializeConfiguredStatLoggers();
+            var step = new StepData(axis) { Distance = 10 };
+            com.MoveRelativeDistance(2);
+            com.MoveRelativeDistance(10);
+
+            var slot = com.ReadStatLoggerData(step).SlotOne;
+
+            Assert.Equal("-200", slot.Max);
+            Assert.Equal("-1200", slot.Min);
+        }
+
+        [Fact]
+        public void Job8_StatMeanIsWrittenInItsOwnColumn()
+        {
+            var (axis, com, _) = Bench.NewAxis();
+            com.Initalize();
+            axis.ConfigureStatLogger(LogModuleId.First, HwTestPoints.eTemperature, false);
+            com.InitializeConfiguredStatLoggers();
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "temotion-mean-" + System.Guid.NewGuid().ToString("N"));
+            var logs = new LogFiles(folder, "mean");
+            logs.AddStatLogMeasurement(com.ReadStatLoggerData(new StepData(axis)));
+
+            logs.WriteToLogFiles();
+
+            var lines = System.IO.File.ReadAllLines(System.IO.Path.Combine(folder, "mean_SD_out.csv"));
+            System.IO.Directory.Delete(folder, true);
+            var meanColumn = System.Array.IndexOf(lines[0].Split(';'), "MEAN(TP1)");
+            Assert.Equal("35", lines[1].Split(';')[meanColumn]);
+        }
+
+        [Fact]
         public void Job8_ErrorCountersListOnlyWhatIsSet()
         {
             var (_, com, board) = Bench.NewAxis();

@@ -21,7 +21,7 @@ namespace Support.TeMotion.Communication
 
         protected readonly List<IProducer> EventProducer = new List<IProducer>();
         protected readonly Dictionary<int, IConsumer> EventConsumerDict = new Dictionary<int, IConsumer>();
-        private readonly Regex rxProducer = new Regex(@"RCC(?'conditionId'[A-Z]{3,6}),[(?'param'\d{1,5}),]?(?'eventPrio'[LHA]),(?'eventId'\d{1,3})$", RegexOptions.Compiled);
+        private readonly Regex rxProducer = new Regex(@"RCC(?'conditionId'[A-Z]{3,6}),(?:(?'param'\d{1,5}),)?(?'eventPrio'[LHA]),(?'eventId'\d{1,3})$", RegexOptions.Compiled);
         private readonly Regex rxConsumer = new Regex(@"REA(?'eventPrio'[LHA]),(?'eventId'\d{1,3}),(?'eventType'[A-Z]{2,6}),(?'param1'\d{1,5}),(?'param2'\d{1,5}),(?'triggerCount'\d{1,5})$",
                                                       RegexOptions.Compiled);
         private const int _defaultEventID = -1;
@@ -216,7 +216,7 @@ namespace Support.TeMotion.Communication
 
             // The function IDs are probed in turn. An unknown command or an OTHER entry moves on
             // to the next ID, and the index is retried against it.
-            IEnumerator<short> functionIDs = new List<short>() { (byte)_axis.FunctionID, 4, 6 }.GetEnumerator();
+            IEnumerator<short> functionIDs = new List<short>() { (byte)_axis.FunctionID, 4, 6, 8 }.GetEnumerator();
             functionIDs.MoveNext();
             for (int indx = 0; indx < 50; indx++)
             {
@@ -315,11 +315,10 @@ namespace Support.TeMotion.Communication
         {
             while (true)
             {
-                // The loop stops on key 0, because FirstOrDefault returns a default pair with Key
-                // 0 when nothing matches. This means an entry at index 0 is never removed here.
-                var index = EventConsumerDict.FirstOrDefault(x => cons(x.Value) && IsActiveConsumer(x.Value)).Key;
-                if (index == 0) return; //keyvaluepair with key=value=0 doesnt exist anymore
-                RemoveEventConsumer(index);
+                // FirstOrDefault gives a default pair with no consumer when nothing matches.
+                var entry = EventConsumerDict.FirstOrDefault(x => cons(x.Value) && IsActiveConsumer(x.Value));
+                if (entry.Value == null) return;
+                RemoveEventConsumer(entry.Key);
             }
         }
 
@@ -748,7 +747,7 @@ namespace Support.TeMotion.Communication
 
             var extended1 = values.Length >= 4 ? values[3] : string.Empty;
             var extended2 = values.Length >= 5 ? values[4] : string.Empty;
-            return new StatLogMeasurement(logPoint, min_inverted.ToString(), max_inverted.ToString(), meanValue, rmsValue, extended1, extended2);
+            return new StatLogMeasurement(logPoint, max_inverted.ToString(), min_inverted.ToString(), meanValue, rmsValue, extended1, extended2);
         }
 
         public string ReadFWVersion()
@@ -1609,9 +1608,10 @@ namespace Support.TeMotion.Communication
 
             // usage of FW2.0.3 only for TemotionII => or ignored otherwise
             string monitorIndexOption = "";
-            // The extra monitor-index argument is sent only for firmware type 2 with a major
-            // version of at least 3, which is how the revision tuple is compared here.
-            if (_axis.FirmwareRevision.Item1 >= 2 && _axis.FirmwareRevision.Item2 >= 3)
+            // The extra monitor-index argument is sent only to a type-2 board with firmware 2.0.3
+            // or later; the revision tuple holds (type, major, minor, bugfix).
+            if (_axis.FirmwareRevision.Item1 >= 2 &&
+                (_axis.FirmwareRevision.Item2, _axis.FirmwareRevision.Item3, _axis.FirmwareRevision.Item4).CompareTo((2, 0, 3)) >= 0)
             {
                 int teII_FW203 = (config.PowerStage == PowerStage.eInternal ? 0 : 1);
                 monitorIndexOption = $",{teII_FW203}";

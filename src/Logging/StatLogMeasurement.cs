@@ -45,21 +45,17 @@ namespace Support.TeMotion.Logging
         #region Public Methods
         public string ToLine()
         {
-            // Any non-empty Mean throws, so only measurements whose Mean is empty can be
-            // formatted.
-            if(!String.IsNullOrEmpty(Mean))
-                throw new NotImplementedException();
-            // Mean and ThresholdCount are left out so the columns match CreateHeader: name, Max,
-            // Min, Rms, Drms and a trailing separator.
-            string[] values = { Name, Max, Min, Rms, Drms };
+            // ThresholdCount is left out so the columns match CreateHeader: name, Max, Min, Mean,
+            // Rms, Drms and a trailing separator.
+            string[] values = { Name, Max, Min, Mean, Rms, Drms };
             return string.Join(";", values.Append(string.Empty));
         }
 
         public string CreateHeader(string tpName)
         {
-            var names = new string[] { "Max", "Min", "Rms", "Drms" }.Select(x => x.ToUpper() + "(" + tpName + ")");
-            // Gives for example "TP1;MAX(TP1);MIN(TP1);RMS(TP1);DRMS(TP1);", which matches the
-            // ToLine layout.
+            var names = new string[] { "Max", "Min", "Mean", "Rms", "Drms" }.Select(x => x.ToUpper() + "(" + tpName + ")");
+            // Gives for example "TP1;MAX(TP1);MIN(TP1);MEAN(TP1);RMS(TP1);DRMS(TP1);", which
+            // matches the ToLine layout.
             return string.Join(";", names.Prepend(tpName).Append(string.Empty));
         }
         #endregion
