@@ -147,13 +147,12 @@ namespace Stubs.Device
             for (int i = 0; i < samples.Length; i++)
                 BinaryPrimitives.WriteInt32BigEndian(data.AsSpan(4 * i), (int)Math.Round(samples[i]));
 
-            byte part = 0;
-            for (; part * PointLogPayload < data.Length; part++)
+            // The part past the last data byte is the closing message, its chunk empty.
+            for (byte part = 0; part * PointLogPayload <= data.Length; part++)
             {
                 var chunk = data.Skip(part * PointLogPayload).Take(PointLogPayload).ToArray();
                 SendLater(0, IcpMessageType.Data, Encoding.ASCII.GetBytes("RDL").Concat(new[] { loggerId, part, (byte)chunk.Length }).Concat(chunk).ToArray());
             }
-            SendLater(0, IcpMessageType.Data, Encoding.ASCII.GetBytes("RDL").Concat(new byte[] { loggerId, part, 0 }).ToArray());
         }
 
         private (byte, string) HandleActionTable(byte functionId, string name, string[] args)
