@@ -32,8 +32,8 @@ namespace Support.TeMotion.Tests
 
             com.ResetPosition(100);
 
-            Assert.Equal((1.0, 1.0), com.GetRefAndCurrentPositionInMechUnits());
-            Assert.Equal(-300, com.ReadZeroPositionOffset());
+            Assert.Equal((-1.0, -1.0), com.GetRefAndCurrentPositionInMechUnits());
+            Assert.Equal(100, com.ReadZeroPositionOffset());
         }
 
         [Fact]
@@ -84,6 +84,14 @@ namespace Support.TeMotion.Tests
 
             Assert.Equal("NaN", missed.HardStop);
             Assert.Equal("Hardstop not Found", missed.Errors);
+
+            // From -700 to the stop at -900, whose position becomes -zeroPos whatever offset was set.
+            board.HardStops.Add(-900);
+            com.ResetPosition(50);
+            var zeroed = com.SearchHardstop(-10, 1, resetZero: true, zeroPos: 100);
+
+            Assert.Equal("-900", zeroed.HardStop);
+            Assert.Equal(1, com.GetCurrentPositionInMechUnits(), 6);
         }
 
         [Fact]

@@ -40,7 +40,8 @@ namespace Stubs.Device
         public string State { get; private set; }
         /// <summary>
         /// Reference and actual position in encoder increments; the positions the axis reports
-        /// are these less the zero offset that SPO sets.
+        /// are these plus the zero position offset that SPO sets; the ePos test point and
+        /// RCP with an encoder answer the plain count.
         /// </summary>
         public double Reference { get; private set; }
         public double Actual { get; private set; }
@@ -58,7 +59,7 @@ namespace Stubs.Device
 
         private string[] Commands => Id switch { 4 => IOCommands, 5 => I2CCommands, 8 => PressureSenseCommands, _ => MotionCommands };
 
-        private string Positions => $"{Round(Reference - ZeroOffset)},{Round(Actual - ZeroOffset)}";
+        private string Positions => $"{Round(Reference + ZeroOffset)},{Round(Actual + ZeroOffset)}";
 
         internal (byte Error, string Answer) Handle(string name, string[] args)
         {
@@ -89,7 +90,7 @@ namespace Stubs.Device
                 case "RIP":
                     return (0, name + _board.IndexPosition);
                 case "SPO":
-                    ZeroOffset = Actual - Parse(args[0]);
+                    ZeroOffset = Parse(args[0]);
                     Reference = Actual;
                     break;
                 case "RPO":
@@ -251,7 +252,7 @@ namespace Stubs.Device
         {
             switch (testPoint)
             {
-                case 0x00: return actual - ZeroOffset;
+                case 0x00: return actual;
                 case 0x01: return Actual - Reference;
                 case 0x50:
                 case 0x51:
