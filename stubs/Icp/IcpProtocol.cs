@@ -37,18 +37,19 @@ namespace Tecan.CID.Base.Communication.IcpProtocol
         public IcpConnection Connection { get; }
         public short ModuleId { get; }
         public byte FunctionId { get; }
-        public byte SequenceNumber { get; }
         public string Command { get; }
 
-        public IcpMessage(IcpConnection connection, short moduleId, byte functionId, string command)
-            : this(connection, moduleId, functionId, 0, command) { }
-
+        /// <summary>
+        /// The stand-in answers each command at once, so no sequence number is kept.
+        /// </summary>
         public IcpMessage(IcpConnection connection, short moduleId, byte functionId, byte sequenceNumber, string command)
+            : this(connection, moduleId, functionId, command) { }
+
+        public IcpMessage(IcpConnection connection, short moduleId, byte functionId, string command)
         {
             Connection = connection;
             ModuleId = moduleId;
             FunctionId = functionId;
-            SequenceNumber = sequenceNumber;
             Command = command;
         }
     }
@@ -58,7 +59,6 @@ namespace Tecan.CID.Base.Communication.IcpProtocol
         public IcpConnection Connection { get; }
         public byte Channel { get; }
         public byte FunctionId { get; }
-        public byte SequenceNumber { get; }
         public string Command { get; }
 
         public IcpMulticastMessage(IcpConnection connection, byte channel, byte functionId, byte sequenceNumber, string command)
@@ -66,39 +66,31 @@ namespace Tecan.CID.Base.Communication.IcpProtocol
             Connection = connection;
             Channel = channel;
             FunctionId = functionId;
-            SequenceNumber = sequenceNumber;
             Command = command;
         }
     }
 
     /// <summary>
-    /// A reply or a message the board sent by itself; Message is the payload read as ASCII.
+    /// A reply or a message the board sent by itself; Message is the payload read as ASCII. Only
+    /// the members src/ reads are kept from the constructor's arguments.
     /// </summary>
     public class IcpResponse
     {
-        public IcpConnection Connection { get; }
         public short ModuleId { get; }
         public byte FunctionId { get; }
         public IcpMessageType Type { get; }
         public byte ErrorCode { get; }
         public byte[] Payload { get; }
-        public byte SequenceNumber { get; }
-        public byte Channel { get; }
-        public long Timestamp { get; }
         public string Message => Encoding.ASCII.GetString(Payload);
 
         public IcpResponse(IcpConnection connection, short moduleId, byte functionId, IcpMessageType type, byte errorCode,
                            byte[] payload, byte sequenceNumber, byte channel, long timestamp)
         {
-            Connection = connection;
             ModuleId = moduleId;
             FunctionId = functionId;
             Type = type;
             ErrorCode = errorCode;
             Payload = payload;
-            SequenceNumber = sequenceNumber;
-            Channel = channel;
-            Timestamp = timestamp;
         }
     }
 
