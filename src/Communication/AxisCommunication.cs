@@ -634,8 +634,8 @@ namespace Support.TeMotion.Communication
             int max_payload_size = 80;  //maximum size of icp message
             int header_size = 6;
             // Each logger holds 4 bytes per point; with 300 points that is 1200 bytes, split over
-            // ceil(1200 / 75) = 16 messages of up to 80 payload bytes.
-            int nrMessagesPerLogger = (int)Math.Ceiling((4.0 * NrLogPoints) / (max_payload_size - header_size + 1));
+            // ceil(1200 / 74) = 17 messages of up to 80 payload bytes.
+            int nrMessagesPerLogger = (int)Math.Ceiling((4.0 * NrLogPoints) / (max_payload_size - header_size));
 
             List<IcpResponse> answerList;
             using (var responseObserver = new CollectingProtocolObserver(_teControl.Icp, _axis.ModuleID, 0x00, IcpMessageType.Data, @"RDL.+"))
@@ -645,12 +645,11 @@ namespace Support.TeMotion.Communication
             }
             var fullcmdArray = new byte[NrLogPoints * 4];
 
-            // The last collected message is not copied by this loop. Each message's payload, after
-            // the 6-byte header, is placed at an offset of ind * 80.
-            for (int ind = 0; ind < answerList.Count - 1; ind++)
+            // Each message's payload, after the 6-byte header, is placed at an offset of ind * 74.
+            for (int ind = 0; ind < answerList.Count; ind++)
             {
                 //remove the header of the icp messages
-                answerList[ind].Payload.Skip(header_size).ToArray().CopyTo(fullcmdArray, ind * max_payload_size);
+                answerList[ind].Payload.Skip(header_size).ToArray().CopyTo(fullcmdArray, ind * (max_payload_size - header_size));
             }
             // The byte buffer is reversed, decoded as Int32 values, and the values are reversed
             // again. The net effect is that each 4-byte group has its byte order reversed, while

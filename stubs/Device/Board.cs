@@ -14,7 +14,8 @@ namespace Stubs.Device
     public class Board
     {
         internal const byte Unknown = 0x02, EndOfTable = 0x06, AlreadyInMode = 0x07, StateChangeRefused = 0x2A;
-        private const int PointLogPayload = 80;
+        // A point log message holds at most 80 payload bytes, 6 of them "RDL" and the header.
+        private const int PointLogData = 80 - 6;
 
         private readonly DeviceStandIn _device;
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -136,8 +137,8 @@ namespace Stubs.Device
         }
 
         /// <summary>
-        /// The samples go out big-endian as Data messages of "RDL", three header bytes (logger,
-        /// part, length) and up to 80 data bytes, followed by one closing message without data.
+        /// The samples go out big-endian as Data messages of at most 80 payload bytes: "RDL",
+        /// three header bytes (logger, part, length) and the next data bytes.
         /// </summary>
         private void SendPointLog(byte loggerId)
         {
@@ -147,10 +148,9 @@ namespace Stubs.Device
             for (int i = 0; i < samples.Length; i++)
                 BinaryPrimitives.WriteInt32BigEndian(data.AsSpan(4 * i), (int)Math.Round(samples[i]));
 
-            // The part past the last data byte is the closing message, its chunk empty.
-            for (byte part = 0; part * PointLogPayload <= data.Length; part++)
+            for (byte part = 0; part * PointLogData < data.Length; part++)
             {
-                var chunk = data.Skip(part * PointLogPayload).Take(PointLogPayload).ToArray();
+                var chunk = data.Skip(part * PointLogData).Take(PointLogData).ToArray();
                 SendLater(0, IcpMessageType.Data, Encoding.ASCII.GetBytes("RDL").Concat(new[] { loggerId, part, (byte)chunk.Length }).Concat(chunk).ToArray());
             }
         }
