@@ -39,17 +39,21 @@ namespace Support.TeMotion.Tests
         }
 
         [Fact]
-        public void Job9_ActionTableReadOutFindsPressureSenseActions()
+        public void Job9_ActionTableReadOutFindsPressureSenseActionsAndPassesOverOtherFunctions()
         {
-            var (_, com, _) = Bench.NewAxis();
+            var (_, com, board) = Bench.NewAxis();
             com.Initalize();
             com.ConfigurePressureSense(5, 3, 0.5, 10, 41);
+            // A second axis on the same board fills slot 2, which no function of this axis owns.
+            com.SendCmdMain("EDF 2");
+            com.SendCmdFC("SEA L,42,STOP,0,0", 2);
 
             Assert.True(Task.Run(com.ReadOutActionTable).Wait(TimeSpan.FromSeconds(30)), "ReadOutActionTable did not return");
             com.RemoveEventConsumer(x => x is ConsumerEvent<PressureSenseAction>);
 
             Assert.Equal("REAH,41,STOP,1,0,0", com.SendCmdMotion("REA0").Message);
             Assert.Equal(FreeAction, com.SendCmdPSC("REA1").Message);
+            Assert.Contains("SEAREM,1", board.Commands(8));
         }
 
         [Fact]

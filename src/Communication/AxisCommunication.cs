@@ -215,9 +215,10 @@ namespace Support.TeMotion.Communication
            EventConsumerDict.Clear();
 
             // The function IDs are probed in turn. An unknown command or an OTHER entry moves on
-            // to the next ID, and the index is retried against it.
+            // to the next ID, and the index is retried against it until all four IDs were asked.
             IEnumerator<short> functionIDs = new List<short>() { (byte)_axis.FunctionID, 4, 6, 8 }.GetEnumerator();
             functionIDs.MoveNext();
+            int idsAsked = 0;
             for (int indx = 0; indx < 50; indx++)
             {
                 var rea = SendCmdFC($"REA{indx}", functionIDs.Current);
@@ -233,10 +234,12 @@ namespace Support.TeMotion.Communication
                         functionIDs.MoveNext();
                     }
                     // The index is held back so that the same slot is read again for the next
-                    // function ID.
-                    indx--;
+                    // function ID; a slot that none of them owns is passed over.
+                    if (++idsAsked < 4) indx--;
+                    else idsAsked = 0;
                     continue;  /* unknown command*/
                 }
+                idsAsked = 0;
 
 
                 if (match == null) continue;
@@ -333,7 +336,7 @@ namespace Support.TeMotion.Communication
             // An entry with event ID 255 counts as inactive and is left as it is.
             if (((TeEvent)EventConsumerDict[index]).EventID == 0xFF) return;
 
-            SendCmdMotion($"SEAREM,{index}");
+            SendCmdFC($"SEAREM,{index}", EventFunctionID(EventConsumerDict[index].GetType().GetGenericArguments()[0]));
             EventConsumerDict.Remove(index);
         }
 
