@@ -17,16 +17,16 @@ namespace Support.TeMotion
         private readonly int size = 254;
         private int current = 1;
 
-        // Gets the next event number by using an atomic 'increment and swap' operation.
+        // Gets the next event number by using an atomic 'compare and swap' operation.
         // This avoids the use of a 'synchronized' method which could be a performance bottleneck
         // if the Next method is called by multiple threads.
         public int Next() 
         {
-            // Increment and compare are two separate atomic steps, so concurrent callers can each
-            // see the value reach size before one resets it. Next returns the value held before
-            // the reset check, and after the reset current holds 1, so the next call returns 2.
-            Interlocked.Increment(ref current);
-            return Interlocked.CompareExchange(ref current, 1, size);
+            // The increment and the reset to 1 at size are one swap, retried when another caller
+            // changed the value in between, so the numbers run from 2 to size and wrap.
+            int last;
+            do last = current; while (Interlocked.CompareExchange(ref current, last + 1 == size ? 1 : last + 1, last) != last);
+            return last + 1;
         }
     }
 

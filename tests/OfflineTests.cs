@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Support.ConfigurationManagement;
 using Support.TeMotion.Communication;
 using Support.TeMotion.ErrorHandling;
@@ -85,6 +86,13 @@ namespace Support.TeMotion.Tests
             Assert.Equal(2, numbers[0]);
             Assert.Equal(254, numbers[252]);
             Assert.Equal(2, numbers[253]);
+            // Called from several threads at once, the numbers stay within the range as well.
+            var shared = new EventNumberGenerator();
+            var highest = new int[4];
+            var callers = Enumerable.Range(0, 4).Select(i => new Thread(() => highest[i] = Enumerable.Range(0, 1000000).Max(_ => shared.Next()))).ToList();
+            callers.ForEach(x => x.Start());
+            callers.ForEach(x => x.Join());
+            Assert.InRange(highest.Max(), 2, 254);
         }
     }
 }
