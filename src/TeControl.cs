@@ -94,12 +94,12 @@ namespace Support.TeMotion
 
         #region Destructor
         /// <summary>
-        /// Runs on the finalizer thread during shutdown. Initialize always sets the observer, so it
-        /// is not null here.
+        /// Runs on the finalizer thread during shutdown. The observer is null when Initialize
+        /// threw before it was made.
         /// </summary>
         ~TeControl()
         {
-            _ICPObserver2Console.Dispose();
+            _ICPObserver2Console?.Dispose();
         }
         #endregion Destructor
 
