@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Tecan.CID.Base.Communication.IcpProtocol;
 using Xunit;
@@ -34,6 +35,10 @@ namespace Support.TeMotion.Tests
             Assert.Equal("RDYAPP", com.WaitForMsgMain("RDYAPP", IcpMessageType.MODULE_MULTICAST_ASYNC).Message);
             com.SendCmdMain("EDF 4");
             Assert.Equal("EDF4", TeControl.Instance.WaitForMsg(board.ModuleId, 4, "", IcpMessageType.Instance, 1).Message);
+            // With error matching on, a reply other than the one waited for does not end the wait.
+            com.SendCmdMain("EDF 1");
+            com.SendCmdMotion("SEI 1,1,1,1");
+            Assert.Throws<TimeoutException>(() => com.WaitForMsgFC(@"RPR R,-?\d+,-?\d+", IcpMessageType.Response, 1, true));
 
             TeControl.Instance.SendMultiCastCmd("SDO 5,1,0,0", 0, 0, 4);
 

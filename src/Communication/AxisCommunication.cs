@@ -852,7 +852,7 @@ namespace Support.TeMotion.Communication
             {
                 // A firmware "ERR error" reply also matches, so that failures end the wait instead
                 // of timing out.
-                msg = "|(?:" + msg + ")|(?:ERR error\\(?\\d+\\))";
+                msg = "(?:" + msg + ")|(?:ERR error\\(?\\d+\\))";
             }
             return _teControl.WaitForMsg(_axis.ModuleID, (byte)_axis.FunctionID, msg, type, timeoutInSeconds);
 
