@@ -34,6 +34,9 @@ namespace Support.TeMotion.Tests
 
             Assert.Equal((-1.0, -1.0), com.GetRefAndCurrentPositionInMechUnits());
             Assert.Equal(100, com.ReadZeroPositionOffset());
+            // An SSP profile prepared without an event ID gets one of its own to start with.
+            com.PrepareMoveSSP(new[] { 0.1 }, new[] { 1.0 }).StartAndWaitForAsync();
+            Assert.Equal(0, com.GetCurrentPositionInMechUnits(), 6);
         }
 
         [Fact]

@@ -1073,7 +1073,9 @@ namespace Support.TeMotion.Communication
                 SendCmdMotion($"PST SSP, {_axis.MechUnit2Inc(vel)}, {(int)Math.Round((tTime[i] * 1000), 0, MidpointRounding.AwayFromZero)}");
             }
 
-            SendCmdMotion($"PST EVENT1, {eventID}");
+            int actualEventID = (eventID == -1) ? TeControl.EventNumberGenerator.Next() : eventID;  // use specified eventID or create unique eventID
+            SendCmdMotion($"PST EVENT1, {actualEventID}");
+            _lastSetEventID = actualEventID;
 
             return this;
         }
