@@ -40,14 +40,17 @@ namespace Support.TeMotion.Tests
         }
 
         [Fact]
-        public void Job4_UnparsableFirmwareVersionThrows()
+        public void Job4_FirmwareVersionIsReadWholeAndAnUnparsableOneThrows()
         {
-            var (_, com, board) = Bench.NewAxis();
+            var (axis, com, board) = Bench.NewAxis();
             board.FirmwareVersion = "x.y.z";
 
             var error = Assert.Throws<TeMotionException>(() => com.Initalize());
 
             Assert.Contains("RFVx.y.z", error.Message);
+            board.FirmwareVersion = "2.10.1";
+            com.Initalize();
+            Assert.Equal((2, 2, 10, 1), axis.FirmwareRevision);
         }
 
         [Fact]

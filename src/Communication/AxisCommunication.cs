@@ -1541,9 +1541,9 @@ namespace Support.TeMotion.Communication
                 resp = SendCmdMain($"RFV");
             }
 
-            // Only the 5 characters after the echo are parsed. For example, "1.9.1" splits into 1,
-            // 9 and 1.
-            string[] versionArray = resp.Message.Substring(3, 5).Split('.', '-');
+            // The version after the echo, up to the first space, is parsed. For example, "1.9.1"
+            // splits into 1, 9 and 1.
+            string[] versionArray = resp.Message.Substring(3).Split(' ')[0].Split('.', '-');
 
             if (versionArray.Length < 3 ||
                 !int.TryParse(versionArray[0], out int major) ||
