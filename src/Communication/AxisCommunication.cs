@@ -771,19 +771,19 @@ namespace Support.TeMotion.Communication
                                       ct.ConstTorqueParameter.TorqueOffset, ct.ConstTorqueParameter.PosOffset,
                                       ct.ConstTorqueParameter.HardStopTime,
                                       ct.ConstTorqueParameter.TorqueReduced, ct.ConstTorqueParameter.TorqueReductionRampDelay,
-                                      ct.ConstTorqueParameter.TorqueReductionRampDuration, useReductionRamp);
+                                      ct.ConstTorqueParameter.TorqueReductionRampDuration, useReductionRamp, eventID);
             } else {
                  PrepareConstantTorqueMove(dist, ct.SearchMove.Speed, ct.SearchMove.Acceleration, ct.SearchMove.Deceleration,
                                       ct.ConstTorqueParameter.SearchTorque, ct.ConstTorqueParameter.ReleaseTorque,
-                                      ct.ConstTorqueParameter.TorqueOffset, ct.ConstTorqueParameter.PosOffset, ct.ConstTorqueParameter.HardStopTime);
+                                      ct.ConstTorqueParameter.TorqueOffset, ct.ConstTorqueParameter.PosOffset, ct.ConstTorqueParameter.HardStopTime, eventID);
             }
         }
 
         public void PrepareConstantTorqueMove(double dist, double speed, double accel, double decel,
-            double torquePos, double torqueNeg, double torqueOffset, double posOffset, double hardStopTime) => PrepareConstantTorqueMove(dist, speed, accel, decel, torquePos, torqueNeg, torqueOffset, posOffset, hardStopTime, 0, 0, 0, false);
+            double torquePos, double torqueNeg, double torqueOffset, double posOffset, double hardStopTime, int eventID = _defaultEventID) => PrepareConstantTorqueMove(dist, speed, accel, decel, torquePos, torqueNeg, torqueOffset, posOffset, hardStopTime, 0, 0, 0, false, eventID);
 
         public void PrepareConstantTorqueMove(double dist, double speed, double accel, double decel,
-            double torquePos, double torqueNeg, double torqueOffset, double posOffset, double hardStopTime, double torqueReduced, double torqueReductionRampDelay, double torqueReductionRampDuration, bool useRedutionRamp = true)
+            double torquePos, double torqueNeg, double torqueOffset, double posOffset, double hardStopTime, double torqueReduced, double torqueReductionRampDelay, double torqueReductionRampDuration, bool useRedutionRamp = true, int eventID = _defaultEventID)
         {
             if (useRedutionRamp)
             {
@@ -793,7 +793,7 @@ namespace Support.TeMotion.Communication
             {
                 SendCmdMotion($"PST CST_TORQUE,{torquePos}, {torqueNeg}, {torqueOffset}, {posOffset}, {hardStopTime}");
             }
-            PrepareMove(dist, speed, accel, decel, _defaultEventID);
+            PrepareMove(dist, speed, accel, decel, eventID);
         }
 
         public void PrepareConstantTorqueReleaseMove(double dist, ConstTorqueUseCase ct, int eventID = _defaultEventID)
