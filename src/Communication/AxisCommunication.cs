@@ -1213,10 +1213,10 @@ namespace Support.TeMotion.Communication
             TeControl TeC = TeControl.Instance;
             CollectingProtocolObserver[] Obss = axis.Select(ax => new CollectingProtocolObserver(TeC.Icp, ax.ModuleID, (byte)ax.FunctionID,
                                                                                                IcpMessageType.Response, msg)).ToArray();
-            TeC.SendCmd(0x0400, 0, $"SEEl,{eventId}");
 
             try
             {
+                TeC.SendCmd(0x0400, 0, $"SEEl,{eventId}");
                 // ToArray forces every wait to run. The first axis that times out ends the waiting
                 // for the others.
                 Obss.AsEnumerable().Select(observer => observer.WaitForFirstResponse(TimeSpan.FromSeconds(30))).ToArray();
