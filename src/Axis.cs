@@ -15,7 +15,7 @@ namespace Support.TeMotion
     {
         public short ModuleID { get; }
         public short FunctionID { get; }
-        public (int major, int minor, int patch, int magnitude) FirmwareRevision { get; set; }
+        public (int type, int major, int minor, int bugfix) FirmwareRevision { get; set; }
         public double MoveTime { get; internal set; }
         public AxisParamterConfig AxisConfig { get; }
         public TestPointBuilder TestPointBuilder { get; }
