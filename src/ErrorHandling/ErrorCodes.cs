@@ -26,7 +26,7 @@ namespace Support.TeMotion.ErrorHandling {
         /// Loaded once from the embedded ErrorCodes.csv when the class is first used; a duplicate
         /// code in that file makes initialization fail.
         /// </summary>
-        private static readonly Dictionary<int, Error> _store = InitializeStatStore();
+        private static readonly Dictionary<int, Error> _store = InitializeErrorStore();
 
         public static Error Resolve(int errorCode)
         {
@@ -42,13 +42,13 @@ namespace Support.TeMotion.ErrorHandling {
             return _store.ContainsKey(errorCode) ? Resolve(errorCode).Text : $"unknown error code {errorCode}";
         }
 
-        private static Dictionary<int, Error> InitializeStatStore()
+        private static Dictionary<int, Error> InitializeErrorStore()
         {
             // Each line must read "code; name; text", with a semicolon followed by a space as
             // separator; lines that do not match are skipped, and a non-numeric code makes
             // int.Parse throw.
             var pattern = @"^(?<Code>[^;]+)(?:; )(?<Name>[^;]+)(?:; )(?<Text>[^\r\n]+)";
-            var statStore = new Dictionary<int, Error>();
+            var errorStore = new Dictionary<int, Error>();
 
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
 
@@ -58,8 +58,8 @@ namespace Support.TeMotion.ErrorHandling {
                 .OfType<Match>()
                 .Select(mt => new Error(int.Parse(mt.Groups["Code"].Value), mt.Groups["Name"].Value, mt.Groups["Text"].Value))
                 .ToList()
-                .ForEach(x => statStore.Add(x.Code, x));
-            return statStore;
+                .ForEach(x => errorStore.Add(x.Code, x));
+            return errorStore;
         }
     }
 }

@@ -94,11 +94,11 @@ namespace Support.TeMotion.Logging
             ContError = ax.AxisConfig.MotionController.ContouringErrorMove.ToString();
             ContErrorHold = ax.AxisConfig.MotionController.ContouringErrorHold.ToString();
 
-            var FeedForward = ax.AxisConfig.MotionController;
-            FeedForwardAccel = FeedForward.FeedForward.Acceleration.ToString();
-            FeedForwardDecel = FeedForward.FeedForward.Deceleration.ToString();
-            FeedForwardSpeed = FeedForward.FeedForward.Speed.ToString();
-            HoldDelay = FeedForward.HoldSwitchDelay.ToString();
+            var motionController = ax.AxisConfig.MotionController;
+            FeedForwardAccel = motionController.FeedForward.Acceleration.ToString();
+            FeedForwardDecel = motionController.FeedForward.Deceleration.ToString();
+            FeedForwardSpeed = motionController.FeedForward.Speed.ToString();
+            HoldDelay = motionController.HoldSwitchDelay.ToString();
             LogFileName = logFileName;
 
             // The order of this list fixes the PID column order in both the header and each row.
