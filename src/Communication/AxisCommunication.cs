@@ -216,7 +216,7 @@ namespace Support.TeMotion.Communication
 
             // The function IDs are probed in turn. An unknown command or an OTHER entry moves on
             // to the next ID, and the index is retried against it until all four IDs were asked.
-            IEnumerator<short> functionIDs = new List<short>() { (byte)_axis.FunctionID, 4, 6, 8 }.GetEnumerator();
+            IEnumerator<short> functionIDs = new List<short>() { _axis.FunctionID, 4, 6, 8 }.GetEnumerator();
             functionIDs.MoveNext();
             int idsAsked = 0;
             for (int indx = 0; indx < 50; indx++)
@@ -831,7 +831,7 @@ namespace Support.TeMotion.Communication
         public IcpResponse SendCmdMain(string msg)
            => SendCmdFC(msg, 0x00);
         public IcpResponse SendCmdMotion(string msg)
-           => SendCmdFC(msg, (byte)_axis.FunctionID);
+           => SendCmdFC(msg, _axis.FunctionID);
         public IcpResponse SendCmdIO(string msg)
            => SendCmdFC(msg, 0x04);
         public IcpResponse SendCmdI2C(string msg)
@@ -854,7 +854,7 @@ namespace Support.TeMotion.Communication
                 // of timing out.
                 msg = "(?:" + msg + ")|(?:ERR error\\(?\\d+\\))";
             }
-            return _teControl.WaitForMsg(_axis.ModuleID, (byte)_axis.FunctionID, msg, type, timeoutInSeconds);
+            return _teControl.WaitForMsg(_axis.ModuleID, _axis.FunctionID, msg, type, timeoutInSeconds);
 
         }
         public IcpResponse WaitForMsgMain(string msg, IcpMessageType type = IcpMessageType.Response, int timeout = 10)
@@ -1050,7 +1050,7 @@ namespace Support.TeMotion.Communication
 
             // An eventID of -1 asks for a fresh number from the generator. The chosen ID is stored
             // so that StartAndWaitForAsync can fire it.
-            int actualEventID = (eventID == -1) ? TeControl.EventNumberGenerator.Next() : eventID;  // use specified eventID or create unique eventID
+            int actualEventID = (eventID == _defaultEventID) ? TeControl.EventNumberGenerator.Next() : eventID;  // use specified eventID or create unique eventID
             SendCmdMotion($"PST EVENT1, {actualEventID}");
             _lastSetEventID = actualEventID;
             return this;
@@ -1073,7 +1073,7 @@ namespace Support.TeMotion.Communication
                 SendCmdMotion($"PST SSP, {_axis.MechUnit2Inc(vel)}, {(int)Math.Round((tTime[i] * 1000), 0, MidpointRounding.AwayFromZero)}");
             }
 
-            int actualEventID = (eventID == -1) ? TeControl.EventNumberGenerator.Next() : eventID;  // use specified eventID or create unique eventID
+            int actualEventID = (eventID == _defaultEventID) ? TeControl.EventNumberGenerator.Next() : eventID;  // use specified eventID or create unique eventID
             SendCmdMotion($"PST EVENT1, {actualEventID}");
             _lastSetEventID = actualEventID;
 
