@@ -404,9 +404,8 @@ namespace Support.TeMotion.Communication
             // move back out of the hard stop:
             var releaseDistance = Math.Abs(releaseOffset) + _axis.Inc2MechUnit(ct.ConstTorqueParameter.ReleaseDistance);
             // The release move runs opposite to the search direction.
-            double tmp = forwardDirection ? -1 * releaseDistance : releaseDistance;
-            PrepareConstantTorqueReleaseMove(tmp, ct);
-            var resp4 = StartAndWaitForAsync(@"RPR M,-?\d+,-?\d+");
+            PrepareConstantTorqueReleaseMove(forwardDirection ? -releaseDistance : releaseDistance, ct);
+            StartAndWaitForAsync(@"RPR M,-?\d+,-?\d+");
             var logDataExtended = ReadStatLoggerData(step, false);
             logDataExtended.HardStop = hsPos;
             return logDataExtended;
@@ -442,7 +441,7 @@ namespace Support.TeMotion.Communication
             _axis.PointLoggers.ForEach(x => x.DisableLogger());
             this.PrepareMove(testDist, testSpeed, testAccel);
 
-            var resp = StartAndWaitForAsync(@"RPR M,-?\d+,-?\d+");
+            StartAndWaitForAsync(@"RPR M,-?\d+,-?\d+");
             var logData = ReadStatLoggerData(step, false);
             logData.Friction = logData.FilteredAdc;
             return logData;
@@ -754,8 +753,7 @@ namespace Support.TeMotion.Communication
 
         public string ReadFWVersion()
         {
-            var resp = SendCmdMain("RFV");
-            return resp.Message;
+            return SendCmdMain("RFV").Message;
         }
 
         #endregion
@@ -1219,13 +1217,13 @@ namespace Support.TeMotion.Communication
                 TeC.SendCmd(0x0400, 0, $"SEEl,{eventId}");
                 // ToArray forces every wait to run. The first axis that times out ends the waiting
                 // for the others.
-                Obss.AsEnumerable().Select(observer => observer.WaitForFirstResponse(TimeSpan.FromSeconds(30))).ToArray();
+                Obss.Select(observer => observer.WaitForFirstResponse(TimeSpan.FromSeconds(30))).ToArray();
             }
             catch (TimeoutException)
             {
                 // After a timeout, a substitute response is built for each axis. The exception is
                 // rethrown if any of them cannot be rebuilt.
-                IcpResponse[] retCmdMsg =  axis.Select((ax,index) => ax.ToAxisCommunication().ReconstructMissedAsync()).ToArray();
+                IcpResponse[] retCmdMsg =  axis.Select(ax => ax.ToAxisCommunication().ReconstructMissedAsync()).ToArray();
                 if (retCmdMsg.Any(x=>x==null))
                 {
                     throw;
@@ -1886,8 +1884,7 @@ namespace Support.TeMotion.Communication
         {
             var resp = SendCmdIO($"RDI {GPIO},TS");
             var rgx = Regex.Match(resp.Message, @"RDI(?'state'\d+),(?'timeStamp'\d+)", RegexOptions.Compiled);
-            var isHigh = rgx.Groups["state"].Value == "1";
-            return isHigh;
+            return rgx.Groups["state"].Value == "1";
         }
 
         public void ConfigureDigitalOutput(int GPIO, bool initVal = false)
@@ -2067,7 +2064,7 @@ namespace Support.TeMotion.Communication
         private int GetNamedNodeAdress(string name)
         {
             var node = _axis.AxisConfig.I2CModule.I2CNodeList
-                           .AsEnumerable().FirstOrDefault(x => x.Name == name);
+                           .FirstOrDefault(x => x.Name == name);
             if (node == null)
                 throw new KeyNotFoundException("The Node " + name + " was not found in the i2C configuration ");
             return node.Address;
@@ -2081,8 +2078,7 @@ namespace Support.TeMotion.Communication
             var rgx = rxReadData.Match(resp.Message);
 
             //how do the comma separated bytes enter to rgx match? -> .Captures captures all comma separated values
-            var returnVec = rgx.Groups[1].Captures.Cast<Capture>().Select(c => byte.Parse(c.Value)).ToArray();
-            return returnVec;
+            return rgx.Groups[1].Captures.Cast<Capture>().Select(c => byte.Parse(c.Value)).ToArray();
         }
 
         public void WriteDataToI2C(string name, byte[] data) => WriteDataToI2C(GetNamedNodeAdress(name), data);
@@ -2103,8 +2099,7 @@ namespace Support.TeMotion.Communication
             var rgx = rxRWData.Match(resp.Message);
 
             //how do the comma separated bytes enter to rgx match? -> .Captures captures all comma separated values
-            var returnVec = rgx.Groups[1].Captures.Cast<Capture>().Select(c => byte.Parse(c.Value)).ToArray();
-            return returnVec;
+            return rgx.Groups[1].Captures.Cast<Capture>().Select(c => byte.Parse(c.Value)).ToArray();
         }
         #endregion
 
