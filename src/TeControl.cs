@@ -52,7 +52,7 @@ namespace Support.TeMotion
         private PassiveConsoleProtocolObserver _ICPObserver2Console = null;
         private Tecan.MAP.Contracts.Services.Logging.ILoggingChannelFactory _loggingChannelFactory = null;
 
-        private bool hasBeenStartet = false;
+        private bool hasBeenStarted = false;
         private bool verboseConsoleOut = true;
 
         #endregion Constants and Fields
@@ -239,7 +239,7 @@ namespace Support.TeMotion
             this.SendCmd(1024, 0, "RAD");                       //Reset all drives
             // Set only after all configuration commands have been sent; their error codes are not
             // checked here.
-            this.hasBeenStartet = true;
+            this.hasBeenStarted = true;
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace Support.TeMotion
             while (!Instance.WaitUntilConnectionReady(2000))
                 Console.WriteLine("Retrying...");
 
-            if (!Instance.hasBeenStartet || !Instance.IsRunning)
+            if (!Instance.hasBeenStarted || !Instance.IsRunning)
                 Instance.StartTeControl();
 
         }

@@ -614,11 +614,11 @@ namespace Support.TeMotion.Communication
 
             // Only counters that read as non-zero are listed, each as "name:value". Read errors
             // are included.
-            var exsitingErrors = errorCounterValues.Where(x => x.Item2.Length > 0 && !x.Item2.Equals("0"))
+            var existingErrors = errorCounterValues.Where(x => x.Item2.Length > 0 && !x.Item2.Equals("0"))
                                                    .Select(x => x.Item1 + ":" + x.Item2);
 
-            return exsitingErrors.Any()
-                ? exsitingErrors.Aggregate((x, y) => x + "," + y)
+            return existingErrors.Any()
+                ? existingErrors.Aggregate((x, y) => x + "," + y)
                 : "-";
         }
 
@@ -1208,16 +1208,16 @@ namespace Support.TeMotion.Communication
         {
             // All observers are created before the shared start event is sent, so no axis response
             // is missed.
-            TeControl TeC = TeControl.Instance;
-            CollectingProtocolObserver[] Obss = axis.Select(ax => new CollectingProtocolObserver(TeC.Icp, ax.ModuleID, (byte)ax.FunctionID,
+            TeControl teControl = TeControl.Instance;
+            CollectingProtocolObserver[] observers = axis.Select(ax => new CollectingProtocolObserver(teControl.Icp, ax.ModuleID, (byte)ax.FunctionID,
                                                                                                IcpMessageType.Response, msg)).ToArray();
 
             try
             {
-                TeC.SendCmd(0x0400, 0, $"SEEl,{eventId}");
+                teControl.SendCmd(0x0400, 0, $"SEEl,{eventId}");
                 // ToArray forces every wait to run. The first axis that times out ends the waiting
                 // for the others.
-                Obss.Select(observer => observer.WaitForFirstResponse(TimeSpan.FromSeconds(30))).ToArray();
+                observers.Select(observer => observer.WaitForFirstResponse(TimeSpan.FromSeconds(30))).ToArray();
             }
             catch (TimeoutException)
             {
@@ -1231,7 +1231,7 @@ namespace Support.TeMotion.Communication
             }
             finally
             {
-                foreach (var obs in Obss)
+                foreach (var obs in observers)
                 {
                     obs.Dispose();
                 }
@@ -1241,7 +1241,7 @@ namespace Support.TeMotion.Communication
         }
 
         #endregion
-        #region Configexportedpublic functions
+        #region Config exported public functions
         public AxisCommunication Initalize(bool calibrateEncoder = true)
         {
             ConfigureMainModule();
@@ -2061,7 +2061,7 @@ namespace Support.TeMotion.Communication
 
         #region I2C
 
-        private int GetNamedNodeAdress(string name)
+        private int GetNamedNodeAddress(string name)
         {
             var node = _axis.AxisConfig.I2CModule.I2CNodeList
                            .FirstOrDefault(x => x.Name == name);
@@ -2070,7 +2070,7 @@ namespace Support.TeMotion.Communication
             return node.Address;
         }
 
-        public byte[] ReadDataFromI2C(string name, int nrOfBytes) => ReadDataFromI2C(GetNamedNodeAdress(name), nrOfBytes);
+        public byte[] ReadDataFromI2C(string name, int nrOfBytes) => ReadDataFromI2C(GetNamedNodeAddress(name), nrOfBytes);
 
         public byte[] ReadDataFromI2C(int adress, int nrOfBytes)  
         {
@@ -2081,7 +2081,7 @@ namespace Support.TeMotion.Communication
             return rgx.Groups[1].Captures.Cast<Capture>().Select(c => byte.Parse(c.Value)).ToArray();
         }
 
-        public void WriteDataToI2C(string name, byte[] data) => WriteDataToI2C(GetNamedNodeAdress(name), data);
+        public void WriteDataToI2C(string name, byte[] data) => WriteDataToI2C(GetNamedNodeAddress(name), data);
 
         public void WriteDataToI2C(int adress, byte[] dataToWrite)  
         {
@@ -2090,7 +2090,7 @@ namespace Support.TeMotion.Communication
             SendCmdI2C($"WRD {adress}{dataString}");
         }
 
-        public byte[] RWDataToI2C(string name, byte[] dataToWrite, int nrOfBytes) => RWDataToI2C(GetNamedNodeAdress(name), dataToWrite, nrOfBytes);
+        public byte[] RWDataToI2C(string name, byte[] dataToWrite, int nrOfBytes) => RWDataToI2C(GetNamedNodeAddress(name), dataToWrite, nrOfBytes);
 
         public byte[] RWDataToI2C(int adress, byte[] dataToWrite, int nrOfBytes)  
         {

@@ -80,8 +80,8 @@ namespace Support.TeMotion.Logging
                     .GetFiles(_logPath, "*.zlf")
                     .Select(x => Path.GetFileNameWithoutExtension(x))
                     .Where(x => x.StartsWith("LogFile ")
-                        && DateTime.TryParseExact(x.Substring("LogFile ".Length), "yyyy-MM-dd HH.mm.ss.fff", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var timeStap)
-                        && (timeStap < DateTime.Now.AddHours(-1)))
+                        && DateTime.TryParseExact(x.Substring("LogFile ".Length), "yyyy-MM-dd HH.mm.ss.fff", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var timeStamp)
+                        && (timeStamp < DateTime.Now.AddHours(-1)))
                     .ToList();
 
                 generatedLogFiles.ForEach(filename => File.Delete(Path.Combine(_logPath, filename + ".zlf")));
