@@ -1041,7 +1041,7 @@ namespace Support.TeMotion.Communication
             // Point loggers are sized to cover the whole accumulated move time, in milliseconds,
             // rounded up.
             double logTime = clockTick * _axis.MoveTime;
-            _axis.PointLoggers.ToList().ForEach(x => x.SetLogTimeAndInterval((int)(Math.Ceiling(logTime))));
+            _axis.PointLoggers.ForEach(x => x.SetLogTimeAndInterval((int)(Math.Ceiling(logTime))));
 
             //Send Configuration to Te-Logger if needed
             _axis.PointLoggers.ForEach(x => SendLoggerConfiguration(x));
